@@ -1,0 +1,12 @@
+namespace FennoLio
+{
+    public enum LauncherState
+    {
+        Install,
+        Search,
+        Update,
+        Patching,
+        Repair,
+        Play
+    }
+}

@@ -1,0 +1,10 @@
+namespace FennoLio.Services
+{
+    public enum ClientState
+    {
+        NotInstalled,
+        NeedsRepair,
+        NeedsUpdate,
+        Ready
+    }
+}
