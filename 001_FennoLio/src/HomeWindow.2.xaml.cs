@@ -105,7 +105,7 @@ namespace FennoLio
                 }
             }
 
-            var path = ConfigService.GetPath(expansion);
+            var path = FennoLio.Services.ConfigService.GetPath(expansion);
             bool configured = !string.IsNullOrWhiteSpace(path) && Directory.Exists(path);
 
             // A missing or blank path means no client is set. Only the ww edition keeps Search
@@ -537,7 +537,7 @@ namespace FennoLio
         private async Task InstallAddonForSelectedExpansion(AddonItem addon, TextBlock? info = null)
         {
             // This uses the selected expansion's path, not an expansion passed in.
-            var path = ConfigService.GetPath(SelectedExpansion);
+            var path = FennoLio.Services.ConfigService.GetPath(SelectedExpansion);
             if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path))
             {
                 MessageBox.Show(L("Dlg.SetClientFirst"), L("Dlg.AddonsTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
@@ -550,12 +550,12 @@ namespace FennoLio
 
             try
             {
-                await AddonManager.InstallOrUpdateAsync(
+                await FennoLio.Services.AddonManager.InstallOrUpdateAsync(
                     clientPath: path,
                     folderHint: addon.FolderHint,
                     addonName: addon.Name,
                     downloadUrl: addon.DownloadUrl ?? "",
-                    progress: progress
+                    status: progress
                 );
 
                 MessageBox.Show(Lf("Dlg.AddonInstalled", addon.Name), L("Dlg.AddonsTitle"));
@@ -570,7 +570,7 @@ namespace FennoLio
         {
             host.Children.Clear();
 
-            var path = ConfigService.GetPath(SelectedExpansion);
+            var path = FennoLio.Services.ConfigService.GetPath(SelectedExpansion);
             bool configured = !string.IsNullOrWhiteSpace(path) && Directory.Exists(path);
 
             if (addons.Count == 0)
@@ -725,7 +725,7 @@ namespace FennoLio
             if (string.IsNullOrWhiteSpace(addon.DownloadUrl))
                 throw new InvalidOperationException(Lf("Dlg.AddonNotInstalled", addon.Name));
 
-            await AddonManager.InstallOrUpdateAsync(
+            await FennoLio.Services.AddonManager.InstallOrUpdateAsync(
                 clientPath: clientPath,
                 folderHint: addon.FolderHint,
                 addonName: addon.Name,

@@ -32,7 +32,7 @@ namespace FennoLio
             if (sender is not Button btn || btn.Tag is not AddonItem addon)
                 return;
 
-            var clientPath = ConfigService.GetPath(SelectedExpansion);
+            var clientPath = FennoLio.Services.ConfigService.GetPath(SelectedExpansion);
             if (string.IsNullOrWhiteSpace(clientPath) || !Directory.Exists(clientPath))
             {
                 MessageBox.Show(L("Dlg.SetClientFirst"), L("Dlg.AddonsTitle"));
@@ -175,7 +175,7 @@ namespace FennoLio
             if (sender is not Button btn || btn.Tag is not AddonItem addon)
                 return;
 
-            var clientPath = ConfigService.GetPath(SelectedExpansion);
+            var clientPath = FennoLio.Services.ConfigService.GetPath(SelectedExpansion);
             if (string.IsNullOrWhiteSpace(clientPath) || !Directory.Exists(clientPath))
             {
                 MessageBox.Show(L("Dlg.SetClientFirst"), L("Dlg.AddonsTitle"));
@@ -258,7 +258,7 @@ namespace FennoLio
             // validation. A failed launch still updates them.
             SaveLastPlayed(expansion);
             RefreshContinueCardUI();
-            var clientPath = ConfigService.GetPath(expansion);
+            var clientPath = FennoLio.Services.ConfigService.GetPath(expansion);
 
             // Zjisti reálné Wow.exe
             string exe = expansion switch

@@ -176,7 +176,7 @@ namespace FennoLio
             bool unlimited = true;
             // If the limiter setting cannot be read, the download counts as unlimited and no
             // suffix is shown.
-            try { var l = SettingsService.GetLimiter(); unlimited = l.unlimited; limiter = l.value; } catch { }
+            try { var l = SettingsService.GetLimiter(); unlimited = l.unlimited; limiter = l.limiterKbps; } catch { }
             // A suffix appears only when limiting is on and the value is positive. A zero or
             // negative limit counts as no limit even if unlimited is false.
             string lim = (!unlimited && limiter > 0) ? (" (Limit " + FormatLimiterForUi(limiter) + ")") : "";

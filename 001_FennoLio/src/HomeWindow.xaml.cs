@@ -52,6 +52,56 @@ namespace FennoLio
         private LastPlayed _lastPlayed;
         private FennoLio.Services.DownloadController _currentDownloadController;
 
+        // "home" while the home panel shows, else the code of the open expansion view.
+        private string SelectedExpansion { get; set; } = "home";
+
+        // Per-expansion state; an expansion view is rebuilt on every switch, its refs replaced here.
+        private readonly Dictionary<string, FennoLio.Services.PatchJob> _patchJobs = new();
+        private readonly Dictionary<string, ExpansionViewRefs> _viewRefs = new();
+        private readonly Dictionary<string, PatchUiState> _patchUi = new();
+        private Dictionary<string, ScanCacheRecord> _persistScanCache = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, (DateTime, int, string)> _scanCache = new();
+        private readonly Dictionary<string, CancellationTokenSource> _scanCts = new();
+        private readonly List<NotificationItem> _lastNotifications = new();
+
+        public HomeWindow(UserSession session)
+        {
+            InitializeComponent();
+            _session = session;
+            _eventCard = EventCard;
+            _eventCardText = EventCardText;
+            VersionLabel.Text = "v" + GetLocalVersion();
+            SetCurrentLang(SettingsService.CurrentLang());
+            LoadScanCache("mop");
+            _lastPlayed = LoadLastPlayed();
+
+            statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
+            statusTimer.Tick += async (_, __) =>
+            {
+                await LoadServerStatuses();
+                if (_viewRefs.TryGetValue(SelectedExpansion, out var refs))
+                    await UpdateServerStatus(SelectedExpansion, refs.ServerStatus, refs.PlayButton);
+            };
+            statusTimer.Start();
+
+            notifTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(2) };
+            notifTimer.Tick += async (_, __) => await RefreshNotifications();
+            notifTimer.Start();
+
+            ShowHomePanel();
+            RefreshUILabels();
+            RefreshContinueCardUI();
+
+            _ = LoadServerStatuses();
+            _ = RefreshNotifications();
+            _ = LoadHomeLatestPatchAsync();
+        }
+
+        // The resource string for key, or the key itself when it is missing.
+        private static string L(string key) => Application.Current?.TryFindResource(key) as string ?? key;
+
+        private static string Lf(string key, params object[] args) => string.Format(L(key), args);
+
         // ---------------- UI helpers ----------------
 
         private static void Ui(TextBlock tb, string text)
@@ -189,7 +239,7 @@ namespace FennoLio
         private static string GetScanCacheFile(string expansion)
         {
             // First choice: client config directory
-            var clientPath = ConfigService.GetPath(expansion);
+            var clientPath = FennoLio.Services.ConfigService.GetPath(expansion);
             // The client folder is used only when it exists on disk; otherwise the per-expansion
             // file in LocalAppData is used.
             if (!string.IsNullOrWhiteSpace(clientPath) && Directory.Exists(clientPath))
@@ -210,7 +260,7 @@ namespace FennoLio
         private static string GetCacheFileFor(string expansion)
         {
             // Prefer saving into the client dir (if configured), otherwise LocalAppData
-            var clientPath = ConfigService.GetPath(expansion);
+            var clientPath = FennoLio.Services.ConfigService.GetPath(expansion);
             // With no configured path the default target is used. For an expansion
             // GetClientTargetPath does not know, it throws, and the callers' catch then returns
             // null or does nothing.
@@ -293,7 +343,7 @@ namespace FennoLio
 
         private static bool ClientExists(string expansion)
         {
-            var path = ConfigService.GetPath(expansion);
+            var path = FennoLio.Services.ConfigService.GetPath(expansion);
             return !string.IsNullOrWhiteSpace(path) && Directory.Exists(path);
         }
 
@@ -375,7 +425,7 @@ namespace FennoLio
             CancelBackgroundScan(expansion);
 
             // Fresh job
-            var job = new PatchJob(expansion);
+            var job = new FennoLio.Services.PatchJob(expansion);
             // A finished or faulted job for this expansion is replaced here, so its state is lost.
             _patchJobs[expansion] = job;
 
@@ -425,6 +475,25 @@ namespace FennoLio
 
             // Start the actual work
             job.RunningTask = Task.Run(() => work(job.CancelToken, progress));
+            job.RunningTask.ContinueWith(t => OnPatchJobEnded(expansion, t), TaskScheduler.FromCurrentSynchronizationContext());
+        }
+
+        /// <summary>
+        /// Puts the expansion's current view back once its patch task has ended.
+        /// </summary>
+        private void OnPatchJobEnded(string expansion, Task task)
+        {
+            if (!_viewRefs.TryGetValue(expansion, out var refs)) return;
+
+            if (task.IsCanceled || task.Exception?.GetBaseException() is OperationCanceledException)
+            {
+                SetLauncherButtonState(refs.PlayButton, LauncherState.Update);
+                HidePatchControls(expansion);
+            }
+            else if (task.IsFaulted)
+                ShowPatchFailure(expansion, refs.PlayButton, refs.ProgressInfo, task.Exception!.GetBaseException().Message);
+            else
+                ForcePlayUI(expansion, refs.PlayButton, refs.ProgressBar, refs.ProgressInfo);
         }
 
         private static void HookPercentTextOnce(ProgressBar pb)

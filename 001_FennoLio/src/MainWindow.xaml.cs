@@ -74,7 +74,7 @@ namespace FennoLio
             {
                 // Each of the three blocks below has its own try/catch, so a failure writing the
                 // account name never stops the realmlist step or the view build.
-                var p = ConfigService.GetPath(expansionName);
+                var p = FennoLio.Services.ConfigService.GetPath(expansionName);
                 if (!string.IsNullOrWhiteSpace(p))
                 {
                     if (expansionName.Equals("mop", StringComparison.OrdinalIgnoreCase) ||
@@ -90,7 +90,7 @@ namespace FennoLio
             {
                 // This block repeats the one above with the same path and name, so
                 // EnsureAccountNameLegacy runs twice for mop and wotlk.
-                var wotlk = ConfigService.GetPath(expansionName);
+                var wotlk = FennoLio.Services.ConfigService.GetPath(expansionName);
                 if (!string.IsNullOrWhiteSpace(wotlk))
                 {
                     if (expansionName.Equals("mop", StringComparison.OrdinalIgnoreCase) ||
@@ -107,7 +107,7 @@ namespace FennoLio
             {
                 // For mop this rewrites WTF/Config.wtf on every switch to that expansion, so hand
                 // edits to the realmlist line do not last.
-                var clientDir = ConfigService.GetPath(expansionName);
+                var clientDir = FennoLio.Services.ConfigService.GetPath(expansionName);
                 if (!string.IsNullOrWhiteSpace(clientDir))
                 {
                     EnsureRealmOrPortalFor(expansionName, clientDir);
@@ -408,14 +408,14 @@ namespace FennoLio
                 // A button with no tag is treated as Install.
                 var state = (LauncherState)(btn.Tag ?? LauncherState.Install);
 
-                var clientDir = ConfigService.GetPath(expansion);
+                var clientDir = FennoLio.Services.ConfigService.GetPath(expansion);
 
                 // With no saved path, the default target is saved first, so later lookups find the
                 // same folder.
                 if (string.IsNullOrWhiteSpace(clientDir))
                 {
                     clientDir = GetClientTargetPath(expansion);
-                    ConfigService.SetPath(expansion, clientDir);
+                    FennoLio.Services.ConfigService.SetPath(expansion, clientDir);
                 }
 
                 Directory.CreateDirectory(clientDir);
@@ -434,14 +434,14 @@ namespace FennoLio
 
                         StartPatchInBackground(expansion, btn, bar, info, async (ct, pr) =>
                         {
-                            HttpProgressHelper.SetStatus(bar, info, L("Patch.ScanningAndLoading"), indeterminate: true);
+                            FennoLio.Services.HttpProgressHelper.SetStatus(bar, info, L("Patch.ScanningAndLoading"), busy: true);
 
                             var svc = new PatchService();
                             // The patch list and the first plan are fetched with default rather
                             // than ct, so cancel does not interrupt these two steps.
                             var (entries, _) = await PatchService.GetPatchlist(expansion, default);
 
-                            var plan = await PatchService.PlanActionsFastAsync(expansion, clientDir, entries, preferFullOnMismatch: false, default);
+                            var plan = await PatchService.PlanActionsFastAsync(expansion, clientDir, entries, strict: false, default);
 
                             // An empty fast plan is not trusted on its own. Invalid patches are
                             // cleaned, and then the full PlanActionsAsync pass decides whether
@@ -453,23 +453,23 @@ namespace FennoLio
                                 var plan2 = await PatchService.PlanActionsAsync(expansion, clientDir, entries, default);
                                 if (plan2.ToDownload.Count == 0)
                                 {
-                                    HttpProgressHelper.SetStatus(bar, info, L("Patch.Ready"), indeterminate: false);
+                                    FennoLio.Services.HttpProgressHelper.SetStatus(bar, info, L("Patch.Ready"), busy: false);
                                     return;
                                 }
 
                                 plan = plan2;
                             }
 
-                            if (pr == null) HttpProgressHelper.Bind(bar, info);
+                            if (pr == null) FennoLio.Services.HttpProgressHelper.Bind(bar, info);
 
                             try
                             {
-                                HttpProgressHelper.SetStatus(bar, info, L("Patch.PreparingDownload"), indeterminate: true);
+                                FennoLio.Services.HttpProgressHelper.SetStatus(bar, info, L("Patch.PreparingDownload"), busy: true);
 
                                 await PatchService.DownloadAll(
                                     clientDir,
                                     plan.ToDownload,
-                                    pr ?? HttpProgressHelper.Bind(bar, info),
+                                    pr ?? FennoLio.Services.HttpProgressHelper.Bind(bar, info),
                                     ct
                                 );
                             }
@@ -479,22 +479,22 @@ namespace FennoLio
                                 _currentDownloadController = null;
                             }
 
-                            HttpProgressHelper.SetStatus(bar, info, L("Patch.Verifying"), indeterminate: true);
+                            FennoLio.Services.HttpProgressHelper.SetStatus(bar, info, L("Patch.Verifying"), busy: true);
 
                             // After downloading, a fast recheck runs. Anything it still flags is
                             // confirmed by MD5 before the job fails and the user is asked to
                             // Repair.
-                            var recheck = await PatchService.PlanActionsFastAsync(expansion, clientDir, entries, preferFullOnMismatch: false, ct);
+                            var recheck = await PatchService.PlanActionsFastAsync(expansion, clientDir, entries, strict: false, ct);
                             if (recheck.ToDownload.Count > 0)
                             {
-                                await PatchServiceHelpers.VerifyCandidatesMd5Async(clientDir, recheck, ct);
+                                await FennoLio.Services.PatchServiceHelpers.VerifyCandidatesMd5Async(clientDir, recheck, ct);
                                 if (recheck.ToDownload.Count > 0)
                                 {
                                     throw new InvalidOperationException($"Still {recheck.ToDownload.Count} file(s) missing. Try Repair.");
                                 }
                             }
 
-                            HttpProgressHelper.SetStatus(bar, info, L("Patch.Ready"), indeterminate: false);
+                            FennoLio.Services.HttpProgressHelper.SetStatus(bar, info, L("Patch.Ready"), busy: false);
                         });
                         break;
 
@@ -503,7 +503,7 @@ namespace FennoLio
 
                         StartPatchInBackground(expansion, btn, bar, info, async (ct, pr) =>
                         {
-                            HttpProgressHelper.SetStatus(bar, info, "Scanning files and loading…", indeterminate: true);
+                            FennoLio.Services.HttpProgressHelper.SetStatus(bar, info, "Scanning files and loading…", busy: true);
                             var svc = new PatchService();
                             var (entries, _) = await PatchService.GetPatchlist(expansion, ct);
 
@@ -511,9 +511,9 @@ namespace FennoLio
                             // files that match only in the fast check still get downloaded again.
                             await CleanInvalidPatchesAsync(expansion, clientDir, info);
 
-                            var plan = await PatchService.PlanActionsFastAsync(expansion, clientDir, entries, preferFullOnMismatch: false, ct);
+                            var plan = await PatchService.PlanActionsFastAsync(expansion, clientDir, entries, strict: false, ct);
 
-                            await PatchServiceHelpers.VerifyCandidatesMd5Async(clientDir, plan, ct);
+                            await FennoLio.Services.PatchServiceHelpers.VerifyCandidatesMd5Async(clientDir, plan, ct);
 
                             if (plan.ToDownload.Count > 0)
                             {
@@ -522,11 +522,11 @@ namespace FennoLio
 
                                 try
                                 {
-                                    HttpProgressHelper.SetStatus(bar, info, L("Patch.PreparingDownload"), indeterminate: true);
+                                    FennoLio.Services.HttpProgressHelper.SetStatus(bar, info, L("Patch.PreparingDownload"), busy: true);
                                     await PatchService.DownloadAll(
                                         clientDir,
                                         plan.ToDownload,
-                                        pr ?? HttpProgressHelper.Bind(bar, info),
+                                        pr ?? FennoLio.Services.HttpProgressHelper.Bind(bar, info),
                                         ct);
                                 }
                                 finally
@@ -552,18 +552,23 @@ namespace FennoLio
             }
             catch (Exception ex)
             {
-                // The error is shown and the button is set back to Update so the user can retry;
-                // Search is shown again through UpdateSearchVisibility.
-                MessageBox.Show(this, ex.Message, L("Dlg.NotWowExe"), MessageBoxButton.OK, MessageBoxImage.Error);
-                SetLauncherButtonState(btn, LauncherState.Update);
-                info.Text = L("Patch.ErrorTryUpdate");
-                HidePatchControls(expansion);
-                UpdateSearchVisibility(expansion);
-                btn.IsEnabled = true;
-                btn.IsHitTestVisible = true;
+                ShowPatchFailure(expansion, btn, info, ex.Message);
             }
 
             return Task.CompletedTask;
+        }
+
+        private void ShowPatchFailure(string expansion, Button btn, TextBlock info, string message)
+        {
+            // The error is shown and the button is set back to Update so the user can retry;
+            // Search is shown again through UpdateSearchVisibility.
+            MessageBox.Show(this, message, L("Dlg.NotWowExe"), MessageBoxButton.OK, MessageBoxImage.Error);
+            SetLauncherButtonState(btn, LauncherState.Update);
+            info.Text = L("Patch.ErrorTryUpdate");
+            HidePatchControls(expansion);
+            UpdateSearchVisibility(expansion);
+            btn.IsEnabled = true;
+            btn.IsHitTestVisible = true;
         }
 
         private static bool ClientLooksOk(string expansion, string clientDir)

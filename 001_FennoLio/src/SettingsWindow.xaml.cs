@@ -99,13 +99,13 @@ namespace FennoLio
             {
                 // Toggling the checkbox applies the limit at once through ConfigService, even
                 // before Save; a null limit means unlimited.
-                ConfigService.SetDownloadLimitKbps(null);
+                FennoLio.Services.ConfigService.SetDownloadLimitKbps(null);
             }
             else
             {
                 if (_limiterKbps <= 0)
                     _limiterKbps = Math.Max(128, (int)Math.Round(LimiterSlider.Value));
-                ConfigService.SetDownloadLimitKbps(_limiterKbps);
+                FennoLio.Services.ConfigService.SetDownloadLimitKbps(_limiterKbps);
             }
             
             UpdateLimiterLabel();
@@ -114,7 +114,7 @@ namespace FennoLio
         private void ResetPath_Click(object sender, RoutedEventArgs e)
         {
             // Clear user config path
-            ConfigService.SetPath("wotlk", "");
+            FennoLio.Services.ConfigService.SetPath("wotlk", "");
             _ = MessageBox.Show("Path reset. Open  and click Search.", "Path", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
@@ -124,7 +124,7 @@ namespace FennoLio
             // label.
             if (ChkUnlimited.IsChecked == true) return;
             _limiterKbps = (int)Math.Round(e.NewValue);
-            ConfigService.SetDownloadLimitKbps(_limiterKbps);
+            FennoLio.Services.ConfigService.SetDownloadLimitKbps(_limiterKbps);
             UpdateLimiterLabel();
         }
 
@@ -152,7 +152,7 @@ namespace FennoLio
             int kbps = isUnlimited ? 0 : _limiterKbps;
             SettingsService.SetLimiter(isUnlimited, kbps);
 
-            ConfigService.SetDownloadLimitKbps(isUnlimited ? (int?)null : kbps);
+            FennoLio.Services.ConfigService.SetDownloadLimitKbps(isUnlimited ? (int?)null : kbps);
 
             Saved?.Invoke(_lang, kbps);
             ShowToast();

@@ -163,7 +163,7 @@ namespace FennoLio
                 await Task.Delay(250);
                 // Control is handed to the mirror step with the launcher exe name; no code after
                 // this call is expected to run.
-                UpdateService.StartMirrorAndExit(exeName: "FennoLio.exe");
+                UpdateService.StartMirrorAndExit(exeNameInMain: "FennoLio.exe");
             }
 
             catch (OperationCanceledException)

@@ -17,6 +17,7 @@ namespace FennoLio.Services
         public string Expansion { get; }
         public CancellationTokenSource Cts { get; }
         public Task? RunningTask { get; set; }
+        public CancellationToken CancelToken => Cts.Token;
 
         // Último snapshot de progresso; usado ao “attach” para repintar rápido.
         public long LastDone { get; private set; }
