@@ -511,7 +511,7 @@ namespace FennoLio
                             // files that match only in the fast check still get downloaded again.
                             await CleanInvalidPatchesAsync(expansion, clientDir, info);
 
-                            var plan = await PatchService.PlanActionsFastAsync(expansion, clientDir, entries, strict: false, ct);
+                            var plan = await PatchService.PlanActionsFastAsync(expansion, clientDir, entries, strict: true, ct);
 
                             await FennoLio.Services.PatchServiceHelpers.VerifyCandidatesMd5Async(clientDir, plan, ct);
 

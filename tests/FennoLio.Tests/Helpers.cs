@@ -73,7 +73,8 @@ internal static class TestSetup
     /// </summary>
     [ModuleInitializer]
     internal static void IsolateAppData() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "FennoLioTests", "appdata"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME",
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "FennoLioTests", "appdata")).FullName);
 }
 
 /// <summary>Tests that write settings.json, config.json or PatchService's statics run one at a time.</summary>

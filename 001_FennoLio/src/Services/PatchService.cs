@@ -777,6 +777,8 @@ namespace FennoLio.Services
             }
 
             await output.FlushAsync(ct).ConfigureAwait(false);
+            // The temp file is closed before it is hashed and moved into place.
+            await output.DisposeAsync().ConfigureAwait(false);
 
             await VerifyAndInstallAsync(
                 tmp,
