@@ -85,7 +85,7 @@ public class PatchServiceTests
 
         Assert.Empty((await PatchService.PlanActionsFastAsync("mop", client.Path, items, false, CancellationToken.None)).ToDownload);
         var plan = await PatchService.PlanActionsFastAsync("mop", client.Path, items, true, CancellationToken.None);
-        await PatchServiceHelpers.VerifyCandidatesMd5Async(client.Path, plan);
+        await FennoLio.Services.PatchServiceHelpers.VerifyCandidatesMd5Async(client.Path, plan);
         Assert.Equal("Data/patch-a.mpq", Assert.Single(plan.ToDownload).Rel);
         Assert.Single((await PatchService.PlanActionsAsync("mop", client.Path, items)).ToDownload);
 
