@@ -493,7 +493,7 @@ namespace FennoLio
 
             void UpdateText()
             {
-                _eventCardText.Text = $"{title} floor â€¢ {info.Eventer ?? "EU/US"}";
+                _eventCardText.Text = $"{title} floor • {info.Eventer ?? "EU/US"}";
             }
             UpdateText();
             _eventCountdownTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };

@@ -834,7 +834,7 @@ namespace FennoLio
         private void InvalidateScanCache(string expansion)
         {
             // memory cache
-            foreach (var k in _scanCache.Keys.Where(k => k.StartsWith(expansion + ":")).ToList())
+            foreach (var k in _scanCache.Keys.Where(k => k.StartsWith(expansion + "|")).ToList())
                 _scanCache.Remove(k);
 
             // persistent cache
