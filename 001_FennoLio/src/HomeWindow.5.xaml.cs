@@ -188,10 +188,11 @@ namespace FennoLio
         private void Settings_Click(object sender, RoutedEventArgs e)
         {
             var win = new SettingsWindow { Owner = this };
-            win.Saved += (lang, _) =>
+            win.Saved += (lang, limiterKbps) =>
             {
                 SetCurrentLang(lang);
                 RefreshUILabels();
+                PatchService.SetLimiter(limiterKbps);
             };
             win.OpenDiagnosticsRequested += OpenDiagnostics;
             win.ShowDialog();

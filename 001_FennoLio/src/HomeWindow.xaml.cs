@@ -479,7 +479,8 @@ namespace FennoLio
         }
 
         /// <summary>
-        /// Puts the expansion's current view back once its patch task has ended.
+        /// Puts the expansion's current view back once its patch task has ended; a failed job
+        /// leaves the button on Repair.
         /// </summary>
         private void OnPatchJobEnded(string expansion, Task task)
         {
@@ -491,7 +492,10 @@ namespace FennoLio
                 HidePatchControls(expansion);
             }
             else if (task.IsFaulted)
+            {
                 ShowPatchFailure(expansion, refs.PlayButton, refs.ProgressInfo, task.Exception!.GetBaseException().Message);
+                SetLauncherButtonState(refs.PlayButton, LauncherState.Repair);
+            }
             else
                 ForcePlayUI(expansion, refs.PlayButton, refs.ProgressBar, refs.ProgressInfo);
         }

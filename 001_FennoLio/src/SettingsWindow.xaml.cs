@@ -121,8 +121,9 @@ namespace FennoLio
         private void LimiterSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // While unlimited is checked, slider moves change neither the stored limit nor the
-            // label.
-            if (ChkUnlimited.IsChecked == true) return;
+            // label. The XAML raises this inside InitializeComponent, before LimiterValueTb
+            // exists, so it waits for Window_Loaded, which sets the slider and its label itself.
+            if (!IsLoaded || ChkUnlimited.IsChecked == true) return;
             _limiterKbps = (int)Math.Round(e.NewValue);
             FennoLio.Services.ConfigService.SetDownloadLimitKbps(_limiterKbps);
             UpdateLimiterLabel();
