@@ -189,7 +189,8 @@ namespace FennoLio
             {
                 ct.ThrowIfCancellationRequested();
                 if (!Directory.Exists(src)) continue;
-                var name = new DirectoryInfo(src).Name;
+                // Without any .toc the extract folder itself is the add-on, named after it.
+                var name = src == extractDir ? fx(addonName) : new DirectoryInfo(src).Name;
                 var dest = Path.Combine(addOnsDir, name);
                 status?.Report($"Instaluji {name}…");
 

@@ -52,8 +52,9 @@ namespace FennoLio
                 // A missing or non-array "versions" is treated as an empty list.
                 _versions = json["versions"] as JArray ?? new JArray();
                 BuildVersionList();
-                if (_versions.Count > 0)
-                    SelectVersion((JObject)_versions[0]);
+                // The first object is selected, as the list skips entries that are not objects.
+                if (_versions.OfType<JObject>().FirstOrDefault() is JObject first)
+                    SelectVersion(first);
                 else
                     ShowEmpty();
             }
@@ -115,7 +116,8 @@ namespace FennoLio
             if (item[other] is JArray b) return b.Select(x => (string)x).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).ToList();
             string blob = GetLocalized(item, "changelog");
             if (!string.IsNullOrWhiteSpace(blob))
-                return blob.Split(new[] { "\r\n", "\n", "•", "-", "◆" }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
+                // A "-" only marks a line's start, so hyphens inside an entry stay.
+                return blob.Split(new[] { "\r\n", "\n", "•", "◆" }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim().TrimStart('-').Trim()).Where(x => x.Length > 0).ToList();
             return new System.Collections.Generic.List<string>();
         }
 

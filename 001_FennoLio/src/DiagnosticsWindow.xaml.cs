@@ -68,7 +68,8 @@ namespace FennoLio
                 : Application.Current.TryFindResource("Diagnostics.ReportFailedSaved") as string ?? "Report se nepodařilo odeslat. Byl uložen lokálně.";
 
             MessageBox.Show(msg, "Psycho Diagnostics", MessageBoxButton.OK, ok ? MessageBoxImage.Information : MessageBoxImage.Warning);
-            SendButton.IsEnabled = true;
+            // A run started meanwhile decides Send itself when it ends.
+            SendButton.IsEnabled = RunButton.IsEnabled;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

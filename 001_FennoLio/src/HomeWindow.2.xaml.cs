@@ -773,7 +773,7 @@ namespace FennoLio
             }
 
             // najdi část odpovídající složce addonů
-            int idx = Array.FindIndex(parts, p => p.Equals(L("Dlg.AddonsTitle"), StringComparison.OrdinalIgnoreCase));
+            int idx = Array.FindIndex(parts, p => p.Equals("AddOns", StringComparison.OrdinalIgnoreCase));
 
             // pokud ano, ber jen cestu po tuto část
             string relPath = (idx >= 0)

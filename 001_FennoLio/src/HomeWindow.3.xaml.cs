@@ -192,7 +192,7 @@ namespace FennoLio
             var parts = hint.Split('/', StringSplitOptions.RemoveEmptyEntries);
 
             string addOnsRootRel;
-            int idx = Array.FindIndex(parts, s => s.Equals(L("Dlg.AddonsTitle"), StringComparison.OrdinalIgnoreCase));
+            int idx = Array.FindIndex(parts, s => s.Equals("AddOns", StringComparison.OrdinalIgnoreCase));
             // When the marker segment is found, the path is cut just after it. For example,
             // "Interface/AddOns/Foo" opens "Interface/AddOns" rather than the addon subfolder.
             if (idx >= 0)
@@ -604,7 +604,8 @@ namespace FennoLio
             }
 
             // fallback pro může starší očekávání: úvodní karta / údržba
-            if (parts.Length >= 2)
+            // It applies only when no block was recognised as maintenance.
+            if (parts.Length >= 2 && string.IsNullOrWhiteSpace(maintenance))
             {
                 restart = parts[0].Trim();
                 maintenance = parts[1].Trim();

@@ -368,7 +368,9 @@ namespace FennoLio
                 request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
                 using var response = await client.SendAsync(request);
                 if (!response.IsSuccessStatusCode) return false;
-                var json = JObject.Parse(await response.Content.ReadAsStringAsync());
+                // Dates stay as sent, so "scheduled_for" keeps its ISO text and offset.
+                var json = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(await response.Content.ReadAsStringAsync(),
+                    new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None })!;
                 if (!(json.Value<bool?>("success") ?? false)) return false;
                 var restartObj = json["restart"] as JObject;
                 var maintenanceObj = json["maintenance"] as JObject;

@@ -209,7 +209,8 @@ namespace FennoLio
                     });
                 }
             }
-            catch (OperationCanceledException)
+            // Only the caller's cancellation is silent; a timeout of the linked source is a failure.
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
             }
             catch (Exception ex)

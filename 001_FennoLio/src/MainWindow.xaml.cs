@@ -277,10 +277,11 @@ namespace FennoLio
             var cfg = Path.Combine(clientDir, "WTF", "Config.wtf");
             Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
             string cur = "";
-            // The readonly flag is cleared before reading, and SafeWriteText later restores
-            // readonly. A failed read leaves cur empty, and the file is then rebuilt with only the
+            bool wasReadOnly = false;
+            // The readonly flag is noted and cleared before reading, and put back after the write.
+            // A failed read leaves cur empty, and the file is then rebuilt with only the
             // realmlist line.
-            try { if (File.Exists(cfg)) { MakeWritable(cfg); cur = File.ReadAllText(cfg, Encoding.UTF8); } } catch { }
+            try { if (File.Exists(cfg)) { wasReadOnly = (File.GetAttributes(cfg) & FileAttributes.ReadOnly) != 0; MakeWritable(cfg); cur = File.ReadAllText(cfg, Encoding.UTF8); } } catch { }
             string line = "SET realmlist \"portal.game-realm.example\"";
             // Multiline and case-insensitive, so this matches a whole "SET realmlist \"...\"" line
             // anywhere in the file. Every such line is replaced, and duplicates all end up with
@@ -291,6 +292,7 @@ namespace FennoLio
             else
                 cur = (string.IsNullOrEmpty(cur) ? "" : cur.TrimEnd() + "\r\n") + line + "\r\n";
             SafeWriteText(cfg, cur, restoreReadOnly: true);
+            if (wasReadOnly) MakeReadOnly(cfg);
         }
 
         /// <summary>

@@ -119,11 +119,16 @@ namespace FennoLio
                 {
                     using var http = CreateClient();
                     var response = await http.DeleteAsync($"https://emberfall.example/api/launcher/notifications/{_selected.Id}");
-                    if (!response.IsSuccessStatusCode)
-                        return;
+                    response.EnsureSuccessStatusCode();
                 }
                 catch
                 {
+                    // The notification stays in the list, and the user is told why.
+                    MessageBox.Show(
+                        cs ? "Notifikaci se nepodařilo smazat." : "The notification could not be deleted.",
+                        cs ? "Smazat notifikaci" : "Delete notification",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning);
                     return;
                 }
             }

@@ -32,8 +32,9 @@ namespace FennoLio
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 if (File.Exists(_filePath))
                 {
-                    _cache = JsonConvert.DeserializeObject<Dictionary<string, Record>>(File.ReadAllText(_filePath))
-                             ?? new(StringComparer.OrdinalIgnoreCase);
+                    // Keys stay case-insensitive after a reload, as in the empty cache above.
+                    _cache = new(JsonConvert.DeserializeObject<Dictionary<string, Record>>(File.ReadAllText(_filePath))
+                                 ?? new(), StringComparer.OrdinalIgnoreCase);
                 }
             }
             catch { _cache = new(StringComparer.OrdinalIgnoreCase); }

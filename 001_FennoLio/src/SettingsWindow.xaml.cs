@@ -159,7 +159,14 @@ namespace FennoLio
             ShowToast();
         }
 
-        private void Cancel_Click(object sender, RoutedEventArgs e) => Close();
+        private void Cancel_Click(object sender, RoutedEventArgs e)
+        {
+            // The language and limit apply as they change, so Cancel puts the saved ones back.
+            var (isUnlimited, kbps) = SettingsService.GetLimiter();
+            FennoLio.Services.ConfigService.SetDownloadLimitKbps(isUnlimited ? (int?)null : kbps);
+            SetLang(SettingsService.CurrentLang());
+            Close();
+        }
 
         private void Window_MouseDown(object sender, MouseButtonEventArgs e)
         {

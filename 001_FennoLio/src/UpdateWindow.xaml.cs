@@ -95,13 +95,15 @@ namespace FennoLio
 
                     var sw = System.Diagnostics.Stopwatch.StartNew();
 
+                    // The progress callback runs on the UI thread, because Progress captures the
+                    // context it was created on, and can run after the loop has moved on; so this
+                    // file's start total and position are taken here.
+                    long cumulativeBefore = totalBytesDownloadedAll;
+                    int filePosition = fileIndex + 1;
+
                     // Progress for THIS file -> translate to global percentage
                     var progress = new Progress<UpdateService.ProgressInfo>(prog =>
                     {
-                        // The progress callback runs on the UI thread, because Progress captures
-                        // the context it was created on. It reads totalBytesDownloadedAll at that
-                        // moment, and the counter only grows after the await.
-                        long cumulativeBefore = totalBytesDownloadedAll;
                         long fileBytes = prog.BytesReceived;
 
                         // Example: 30 MB already done plus 10 MB of the current file, out of 80 MB
@@ -122,7 +124,7 @@ namespace FennoLio
                         string humanSpeed = HumanBytes(speedBps) + "/s";
                         string humanEta = EtaString(etaSeconds);
 
-                        Lbl.Text = $"Downloading {fileName} ({fileIndex + 1}/{totalFiles})…";
+                        Lbl.Text = $"Downloading {fileName} ({filePosition}/{totalFiles})…";
                         LblDetail.Text = $"{humanDone} / {humanTotal}  •  {humanSpeed}  •  ETA {humanEta}";
                     });
 

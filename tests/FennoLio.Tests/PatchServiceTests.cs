@@ -145,6 +145,54 @@ public class PatchServiceTests
         }
     }
 
+    /// <summary>PatchEndpoints' fast path fetches a file of 100 MB or more in four Range parts.</summary>
+    private static readonly Lazy<byte[]> Big = new(() =>
+    {
+        var bytes = new byte[100 * 1024 * 1024];
+        new Random(7).NextBytes(bytes);
+        return bytes;
+    });
+
+    private static TestServer ServeBig(bool ranges) => new(r =>
+    {
+        if (!ranges || r.Range == null) return new TestServer.Response(200, Big.Value);
+        var bounds = r.Range["bytes=".Length..].Split('-').Select(int.Parse).ToArray();
+        return new TestServer.Response(206, Big.Value[bounds[0]..(bounds[1] + 1)]);
+    });
+
+    private static Task FastDownload(TempDir root, TestServer server, IProgress<(long, long, string)> progress) =>
+        PatchEndpoints.DownloadAndApplyAsync(root.Path, new ExpansionConfig { RootName = "client" },
+            new[] { new PatchItem { Url = server.BaseUrl + "big.mpq", Rel = "Data/big.mpq", Md5 = Convert.ToHexString(MD5.HashData(Big.Value)), Size = Big.Value.Length } },
+            progress, CancellationToken.None);
+
+    [Fact]
+    public async Task MultipartRetryKeepsAPartThatWasCompleteAndCountsItOnce()
+    {
+        using var root = new TempDir();
+        using var server = ServeBig(ranges: true);
+        File.WriteAllBytes(root.File("client/Data/big.mpq.part.part00"), Big.Value[..(Big.Value.Length / 4)]);
+        var progress = new RecordingProgress<(long done, long total, string info)>();
+
+        await FastDownload(root, server, progress);
+
+        Assert.Equal(Big.Value, File.ReadAllBytes(Local(root, "client/Data/big.mpq")));
+        Assert.Equal(3, server.Requests.Count);
+        Assert.All(progress.Reports, r => Assert.InRange(r.done, 0, Big.Value.Length));
+    }
+
+    [Fact]
+    public async Task MultipartDownloadFromAServerThatIgnoresRangesFailsAsSuch()
+    {
+        using var root = new TempDir();
+        using var server = ServeBig(ranges: false);
+
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => FastDownload(root, server, new RecordingProgress<(long, long, string)>()));
+
+        Assert.Contains("Range", ex.Message);
+        Assert.False(File.Exists(Local(root, "client/Data/big.mpq")));
+    }
+
     [Theory]
     [InlineData("wow/Data/a.mpq", "Data/a.mpq")]
     [InlineData("../../Data/b.mpq", "Data/b.mpq")]

@@ -83,6 +83,13 @@ public class SelfUpdateTests : IDisposable
     }
 
     [Fact]
+    public void WithoutManifestOrVersionADateInTheMetadataFormatOffersAnUpdate()
+    {
+        // No version.json stands beside the test host, so there is no local date to compare.
+        Assert.True(UpdateService.ShouldOfferUpdate(new() { Date = "2025-09-05_14-22-01" }));
+    }
+
+    [Fact]
     public async Task ADownloadWithTheWrongSha256IsRefusedAndLeavesNoFile()
     {
         using var server = TestServer.ForFiles(new Dictionary<string, byte[]> { ["/lib/x.dll"] = new byte[] { 1, 2, 3 } });

@@ -12,7 +12,7 @@ public sealed class TestServer : IDisposable
 {
     public sealed record Response(int Status, byte[] Body, string? ETag = null);
 
-    public sealed record Request(string Method, string Path, string? Authorization, string Body);
+    public sealed record Request(string Method, string Path, string? Authorization, string Body, string? Range = null);
 
     private readonly HttpListener _listener = new();
     private readonly Func<Request, Response> _handler;
@@ -50,7 +50,7 @@ public sealed class TestServer : IDisposable
 
             using var reader = new StreamReader(ctx.Request.InputStream);
             var request = new Request(ctx.Request.HttpMethod, ctx.Request.Url!.AbsolutePath,
-                ctx.Request.Headers["Authorization"], await reader.ReadToEndAsync());
+                ctx.Request.Headers["Authorization"], await reader.ReadToEndAsync(), ctx.Request.Headers["Range"]);
             Requests.Enqueue(request);
 
             var response = _handler(request);

@@ -145,8 +145,7 @@ public sealed class AddonManager
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        // An archive with no .toc anywhere installs extractDir itself, so the target folder is
-        // named "extract".
+        // An archive with no .toc anywhere installs extractDir itself, under the add-on's name.
         if (tocDirs.Count == 0)
             return new List<string> { extractDir }; // fallback: install the whole extracted content as-is
 
@@ -174,7 +173,7 @@ public sealed class AddonManager
     public static async Task InstallOrUpdateAsync(
         string clientPath,
         string folderHint,          // "Interface/AddOns"
-        string addonName,           // used for temp file naming
+        string addonName,           // used for temp file naming, and as the folder name without a .toc
         string downloadUrl,
         IProgress<string>? status = null,
         CancellationToken ct = default)
@@ -191,7 +190,7 @@ public sealed class AddonManager
         var workRoot = Path.Combine(Path.GetTempPath(), "FennoLio_Addons", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(workRoot);
 
-        // addonName only names the temp zip. Invalid file name characters become '_'.
+        // addonName names the temp zip. Invalid file name characters become '_'.
         var zipPath = Path.Combine(workRoot, SanitizeFileName(addonName) + ".zip");
         var extractDir = Path.Combine(workRoot, "extract");
         Directory.CreateDirectory(extractDir);
@@ -222,8 +221,8 @@ public sealed class AddonManager
                 continue;
 
             // The add-on folder name is the root's own directory name, so a wrapper folder above
-            // it never reaches AddOns.
-            var folderName = new DirectoryInfo(root).Name;
+            // it never reaches AddOns. Without a .toc the extract folder is named after the add-on.
+            var folderName = root == extractDir ? SanitizeFileName(addonName) : new DirectoryInfo(root).Name;
             var targetDir = Path.Combine(addOnsDir, folderName);
 
             status?.Report($"Instaluji {folderName}…");

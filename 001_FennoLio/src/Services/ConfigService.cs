@@ -60,7 +60,7 @@ namespace FennoLio.Services
             catch { /* ignore */ }
 
             // výchozí: složka vedle .exe (ne .net temp)
-            var exeDir = Directory.GetParent(Environment.CurrentDirectory)?.FullName
+            var exeDir = Path.GetDirectoryName(Environment.ProcessPath)
                          ?? Environment.CurrentDirectory;
 
             return new AppConfig
@@ -79,7 +79,7 @@ namespace FennoLio.Services
 
         public static void MigratePathsIfNeeded()
         {
-            var exeDir = Directory.GetParent(Environment.CurrentDirectory)?.FullName
+            var exeDir = Path.GetDirectoryName(Environment.ProcessPath)
                          ?? Environment.CurrentDirectory;
 
             bool changed = false;
@@ -115,8 +115,7 @@ namespace FennoLio.Services
         public static string GetOrCreatePath(string expansion)
         {
             var p = GetPath(expansion);
-            // An empty path is filled from BaseDirectory, which differs from the working-directory
-            // default used by Load.
+            // An empty path is filled from BaseDirectory, the executable's folder, as in Load.
             if (string.IsNullOrWhiteSpace(p))
             {
                 var baseDir = AppDomain.CurrentDomain.BaseDirectory;

@@ -469,7 +469,7 @@ namespace FennoLio.Services
                 return string.Join(" | ", lines.Select(l =>
                 {
                     var parts = l.Split(',');
-                    if (parts.Length >= 3) return parts[1] + " (" + parts[2] + ")";
+                    if (parts.Length >= 3) return parts[2] + " (" + parts[1] + ")";
                     return l;
                 }));
             }

@@ -499,14 +499,16 @@ namespace FennoLio.Services
 
                     // Pro částečně existující part soubor od jeho začátku - pokud existuje, 
                     // mohl by být starý/korupted - zkontrolujeme velikost a začneme od scratch.
+                    // Úplný part (už započtený výše) se znovu nestahuje.
                     try
                     {
                         if (File.Exists(pPath))
                         {
                             long len = new FileInfo(pPath).Length;
                             long partLen = pEnd - pStart + 1;
-                            if (len != partLen)
-                                SafeDelete(pPath); // nekompletní -> začít znova
+                            if (len == partLen)
+                                return;
+                            SafeDelete(pPath); // nekompletní -> začít znova
                         }
                     }
                     catch
@@ -521,6 +523,9 @@ namespace FennoLio.Services
                         .SendAsync(req, HttpCompletionOption.ResponseHeadersRead, token)
                         .ConfigureAwait(false);
                     resp.EnsureSuccessStatusCode();
+                    // Bez 206 by part obsahoval celý soubor
+                    if (resp.StatusCode != System.Net.HttpStatusCode.PartialContent)
+                        throw new InvalidOperationException($"Server does not support multipart Range download: {url}");
 
                     await using var s = await resp.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
                     await using var o = new FileStream(

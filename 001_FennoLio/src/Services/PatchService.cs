@@ -492,6 +492,9 @@ namespace FennoLio.Services
                         long lastLocalDone = existingByIndex.TryGetValue(entry.Index, out var restored)
                             ? Math.Min(restored, it.Size)
                             : 0L;
+                        // Callbacks for one file can run at once on the thread pool, so each move
+                        // of lastLocalDone is claimed under this lock.
+                        var localGate = new object();
 
                         var localProgress = new Progress<(long done, long size, string speed)>(p =>
                         {
@@ -503,11 +506,15 @@ namespace FennoLio.Services
                             // a restart (DownloadOneResumableAsync reports from zero again) gives
                             // a zero or negative delta, and it takes the else branch without
                             // taking bytes back off.
-                            var deltaLocal = localDone - lastLocalDone;
+                            long deltaLocal;
+                            lock (localGate)
+                            {
+                                deltaLocal = localDone - lastLocalDone;
+                                if (deltaLocal > 0) lastLocalDone = localDone;
+                            }
 
                             if (deltaLocal > 0)
                             {
-                                lastLocalDone = localDone;
                                 var newGlobalDone = Interlocked.Add(ref doneGlobal, deltaLocal);
 
                                 var nowTicks = Stopwatch.GetTimestamp();
@@ -613,11 +620,16 @@ namespace FennoLio.Services
                         // Tops the shared total up to the full size once the file is installed.
                         // This covers files whose progress callbacks lagged or were skipped, so
                         // that after every completed file the total has moved by exactly it.Size.
-                        if (lastLocalDone < it.Size)
+                        long delta;
+                        lock (localGate)
                         {
-                            var delta = it.Size - lastLocalDone;
-                            var newDone = Interlocked.Add(ref doneGlobal, delta);
+                            delta = it.Size - lastLocalDone;
                             lastLocalDone = it.Size;
+                        }
+
+                        if (delta > 0)
+                        {
+                            var newDone = Interlocked.Add(ref doneGlobal, delta);
 
                             progress?.Report((
                                 Math.Min(newDone, total),

@@ -142,7 +142,7 @@ namespace FennoLio.Services
             return false; // nic nevypadlo → netřeba update
         }
 
-        // Pomocná: parsování data (obecný formát nebo "yyyy-MM-dd")
+        // Pomocná: parsování data (obecný formát, "yyyy-MM-dd_HH-mm-ss" nebo "yyyy-MM-dd")
         internal static bool TryParseDate(string? s, out DateTimeOffset dto)
         {
             dto = default;
@@ -150,6 +150,10 @@ namespace FennoLio.Services
 
             // Nejprve pokus o ISO/obecné parse
             if (DateTimeOffset.TryParse(s, out dto)) return true;
+
+            // Pak formát metadat "2025-09-05_14-22-01"
+            if (DateTimeOffset.TryParseExact(s, "yyyy-MM-dd_HH-mm-ss", null, System.Globalization.DateTimeStyles.AssumeUniversal, out dto))
+                return true;
 
             // Pak samotné datum
             if (DateTimeOffset.TryParseExact(s, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.AssumeUniversal, out dto))
