@@ -18,9 +18,9 @@ namespace FennoLio
         private static string GetAddOnsFolder(string clientPath, string folderHint)
         {
             string sub = string.IsNullOrWhiteSpace(folderHint) ? "Interface/AddOns" : folderHint;
-            string win = Path.Combine(clientPath, sub.Replace('/', Path.DirectorySeparatorChar));
-            Directory.CreateDirectory(win);
-            return win;
+            string dir = Path.Combine(clientPath, sub.Replace('/', Path.DirectorySeparatorChar));
+            Directory.CreateDirectory(dir);
+            return dir;
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace FennoLio
             string workRoot = Path.Combine(Path.GetTempPath(), "FennoLio_Addons", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(workRoot);
             // The add-on name is sanitised because it becomes part of a file name.
-            var zipPath = Path.Combine(workRoot, fx(addonName) + ".zip");
+            var zipPath = Path.Combine(workRoot, SanitizeFileName(addonName) + ".zip");
             var extractDir = Path.Combine(workRoot, "extract");
             Directory.CreateDirectory(extractDir);
 
@@ -190,7 +190,7 @@ namespace FennoLio
                 ct.ThrowIfCancellationRequested();
                 if (!Directory.Exists(src)) continue;
                 // Without any .toc the extract folder itself is the add-on, named after it.
-                var name = src == extractDir ? fx(addonName) : new DirectoryInfo(src).Name;
+                var name = src == extractDir ? SanitizeFileName(addonName) : new DirectoryInfo(src).Name;
                 var dest = Path.Combine(addOnsDir, name);
                 status?.Report($"Instaluji {name}…");
 
@@ -229,7 +229,7 @@ namespace FennoLio
         /// Replaces every character that is invalid in a file name with '_', e.g. "a:b" becomes
         /// "a_b".
         /// </summary>
-        internal static string fx(string s)
+        internal static string SanitizeFileName(string s)
         {
             foreach (var ch in Path.GetInvalidFileNameChars())
                 s = s.Replace(ch, '_');

@@ -391,7 +391,7 @@ namespace FennoLio
                         // to the excerpt.
                         if (string.IsNullOrWhiteSpace(excerpt)) excerpt = title;
 
-                        var url2 = it.Value<string>("url") ?? "";
+                        var itemUrl = it.Value<string>("url") ?? "";
                         var published = it.Value<string>("published_at") ?? "";
 
                         // obrázky
@@ -424,7 +424,7 @@ namespace FennoLio
                         {
                             Title = title,
                             Excerpt = excerpt,
-                            Url = url2,
+                            Url = itemUrl,
                             PublishedAt = published,
                             Image = imgSource,
                             Article = content

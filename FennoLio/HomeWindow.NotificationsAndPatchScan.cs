@@ -21,7 +21,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using Image = System.Windows.Controls.Image;
 using Point = System.Windows.Point;
-using QueryCachePolicy = System.Net.Cache.RequestCacheLevel;
 using TextBox = System.Windows.Controls.TextBox;
 using VerticalAlignment = System.Windows.VerticalAlignment;
 using System.Windows.Interop;
@@ -43,7 +42,7 @@ namespace FennoLio
                     http.DefaultRequestHeaders.Authorization =
                         new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _session.Token);
                     // The language code is escaped because it goes into the query string as is.
-                    var langNow = Uri.EscapeDataString(FennoLio.HomeWindow.GetApiLang());
+                    var langNow = Uri.EscapeDataString(GetApiLang());
                     var url = $"https://launcher.example/api/launcher/notifications?lang={langNow}";
                     using var res = await http.GetAsync(url);
                     var body = await res.Content.ReadAsStringAsync();
@@ -115,7 +114,6 @@ namespace FennoLio
         {
             try
             {
-                new PatchService();
                 // The clean-up runs in the background and is not awaited, so the scan below does
                 // not wait for it; cancellation only stops it from starting.
                 _ = Task.Run(() => CleanInvalidPatchesAsync(expansion, clientPath, info), ct);
@@ -156,16 +154,16 @@ namespace FennoLio
                 // minutes.
                 if (!forceRefresh &&
                     _scanCache.TryGetValue(cacheKey, out var rec) &&
-                    DateTime.UtcNow - rec.Item1 < TimeSpan.FromMinutes(10))
+                    DateTime.UtcNow - rec.CheckedUtc < TimeSpan.FromMinutes(10))
                 {
                     await Dispatcher.InvokeAsync(() =>
                     {
                         bar.IsIndeterminate = false;
                         bar.Value = 0;
-                        if (rec.Item2 > 0)
+                        if (rec.Missing > 0)
                         {
                             SetLauncherButtonState(playBtn, LauncherState.Update);
-                            Ui(info, $"Updates available: {rec.Item2} file(s)");
+                            Ui(info, $"Updates available: {rec.Missing} file(s)");
                             return;
                         }
                         SetLauncherButtonState(playBtn, LauncherState.Play);

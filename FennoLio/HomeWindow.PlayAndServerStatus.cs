@@ -781,9 +781,8 @@ namespace FennoLio
 
                 return response;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
                 // If the fallback rendered something, null is still returned, so callers treat the
                 // status as unavailable.
                 if (await TryRenderStatusFallbackAsync(expansion, target))

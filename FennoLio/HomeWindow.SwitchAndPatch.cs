@@ -15,7 +15,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Input;
 using FennoLio.Services;
-using FennoLio;
 
 namespace FennoLio
 {
@@ -90,14 +89,14 @@ namespace FennoLio
             {
                 // This block repeats the one above with the same path and name, so
                 // EnsureAccountNameLegacy runs twice for mop and wotlk.
-                var wotlk = FennoLio.Services.ConfigService.GetPath(expansionName);
-                if (!string.IsNullOrWhiteSpace(wotlk))
+                var path = FennoLio.Services.ConfigService.GetPath(expansionName);
+                if (!string.IsNullOrWhiteSpace(path))
                 {
                     if (expansionName.Equals("mop", StringComparison.OrdinalIgnoreCase) ||
                         expansionName.Equals("wotlk", StringComparison.OrdinalIgnoreCase))
                     {
                         var acc = _session.GetUsername(expansionName);
-                        if (!string.IsNullOrWhiteSpace(acc)) EnsureAccountNameLegacy(wotlk, acc);
+                        if (!string.IsNullOrWhiteSpace(acc)) EnsureAccountNameLegacy(path, acc);
                     }
                 }
             }
@@ -438,7 +437,6 @@ namespace FennoLio
                         {
                             FennoLio.Services.HttpProgressHelper.SetStatus(bar, info, L("Patch.ScanningAndLoading"), busy: true);
 
-                            var svc = new PatchService();
                             // The patch list and the first plan are fetched with default rather
                             // than ct, so cancel does not interrupt these two steps.
                             var (entries, _) = await PatchService.GetPatchlist(expansion, default);
@@ -452,14 +450,14 @@ namespace FennoLio
                             {
                                 await CleanInvalidPatchesAsync(expansion, clientDir, info);
 
-                                var plan2 = await PatchService.PlanActionsAsync(expansion, clientDir, entries, default);
-                                if (plan2.ToDownload.Count == 0)
+                                var fullPlan = await PatchService.PlanActionsAsync(expansion, clientDir, entries, default);
+                                if (fullPlan.ToDownload.Count == 0)
                                 {
                                     FennoLio.Services.HttpProgressHelper.SetStatus(bar, info, L("Patch.Ready"), busy: false);
                                     return;
                                 }
 
-                                plan = plan2;
+                                plan = fullPlan;
                             }
 
                             if (pr == null) FennoLio.Services.HttpProgressHelper.Bind(bar, info);
@@ -506,7 +504,6 @@ namespace FennoLio
                         StartPatchInBackground(expansion, btn, bar, info, async (ct, pr) =>
                         {
                             FennoLio.Services.HttpProgressHelper.SetStatus(bar, info, "Scanning files and loading…", busy: true);
-                            var svc = new PatchService();
                             var (entries, _) = await PatchService.GetPatchlist(expansion, ct);
 
                             // Repair always cleans first and then MD5-checks every candidate, so

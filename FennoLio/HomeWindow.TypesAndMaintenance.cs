@@ -181,8 +181,8 @@ namespace FennoLio
             // negative limit counts as no limit even if unlimited is false.
             string lim = (!unlimited && limiter > 0) ? (" (Limit " + FormatLimiterForUi(limiter) + ")") : "";
             info.Inlines.Clear();
-            HomeWindow.AppendWithMonospaceDigits(info, baseText, Brushes.Orange);
-            if (!string.IsNullOrEmpty(lim)) { info.Inlines.Add(new Run(" ")); HomeWindow.AppendWithMonospaceDigits(info, lim, Brushes.White, true); }
+            AppendWithMonospaceDigits(info, baseText, Brushes.Orange);
+            if (!string.IsNullOrEmpty(lim)) { info.Inlines.Add(new Run(" ")); AppendWithMonospaceDigits(info, lim, Brushes.White, true); }
         }
 
 /// <summary>
@@ -256,7 +256,7 @@ namespace FennoLio
                 if (!name.EndsWith(".mpq")) continue;
                 if (!(name.StartsWith("patch") || name.StartsWith("wow-update"))) continue;
                 if (allowed.Contains(name)) continue;
-                try { File.Delete(file); HomeWindow.Ui(info, HomeWindow.Lf("Patch.RemovedObsolete", name)); } catch { }
+                try { File.Delete(file); Ui(info, Lf("Patch.RemovedObsolete", name)); } catch { }
             }
         }
 

@@ -60,7 +60,7 @@ namespace FennoLio
         private readonly Dictionary<string, ExpansionViewRefs> _viewRefs = new();
         private readonly Dictionary<string, PatchUiState> _patchUi = new();
         private Dictionary<string, ScanCacheRecord> _persistScanCache = new(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, (DateTime, int, string)> _scanCache = new();
+        private readonly Dictionary<string, (DateTime CheckedUtc, int Missing, string ManifestTag)> _scanCache = new();
         private readonly Dictionary<string, CancellationTokenSource> _scanCts = new();
         private readonly List<NotificationItem> _lastNotifications = new();
 
@@ -129,7 +129,6 @@ namespace FennoLio
                     info.Text = L("Patch.ScanningClient");
                 });
 
-                var ps = new PatchService();
                 var (list, _) = await PatchService.GetPatchlist(expansion);
                 int total = list.Count, i = 0, missing = 0;
 
@@ -652,7 +651,6 @@ namespace FennoLio
         {
             try
             {
-                var ps = new PatchService();
                 var (list, _) = await PatchService.GetPatchlist(expansion);
 
                 var allowed = list
@@ -749,7 +747,6 @@ namespace FennoLio
                     StartPatchInBackground(expansion, playBtn, bar, info, async (ct, progress) =>
                     {
                         await CleanInvalidPatchesAsync(expansion, target, info);
-                        var ps = new PatchService();
                         var (list, _) = await PatchService.GetPatchlist(expansion);
                         var plan    = await PatchService.PlanActionsAsync(expansion, target, list);
                         if (plan.ToDownload.Count > 0)
@@ -782,7 +779,6 @@ namespace FennoLio
                     Ui(info, L("Patch.CheckingAndDownloading"));
                     await CleanInvalidPatchesAsync(expansion, target, info);
                     Ui(info,L("Patch.CheckingAndDownloading"));
-                    var ps = new PatchService();
                     var (list, _) = await PatchService.GetPatchlist(expansion);
                     var plan = await PatchService.PlanActionsAsync(expansion, target, list);
                     if (plan.ToDownload.Count > 0)

@@ -187,7 +187,7 @@ namespace FennoLio
                 var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(220));
                 // Hiding it after the fade keeps the invisible toast out of layout and hit
                 // testing.
-                fadeOut.Completed += (_, __2) => Toast.Visibility = Visibility.Hidden;
+                fadeOut.Completed += (_, _) => Toast.Visibility = Visibility.Hidden;
                 Toast.BeginAnimation(OpacityProperty, fadeOut);
             };
             timer.Start();

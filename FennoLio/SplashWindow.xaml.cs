@@ -30,10 +30,10 @@ namespace FennoLio
             {
                 // The first named TextBlock that exists gets the text; a null text shows as empty.
                 if (FindName("TxtSub") is TextBlock tb) { tb.Text = text ?? ""; return; } // hlavní elementname
-                if (FindName("LoadingText") is TextBlock tb2) { tb2.Text = text ?? ""; return; } // fallback
-                if (FindName("LblLoading") is TextBlock tb3) { tb3.Text = text ?? ""; return; } // další fallback
-                if (FindName("TitleText") is TextBlock tb4) { tb4.Text = text ?? ""; return; } // další fallback
-                if (FindName("Lbl") is TextBlock tb5) { tb5.Text = text ?? ""; return; } // další fallback
+                if (FindName("LoadingText") is TextBlock loadingText) { loadingText.Text = text ?? ""; return; } // fallback
+                if (FindName("LblLoading") is TextBlock lblLoading) { lblLoading.Text = text ?? ""; return; } // další fallback
+                if (FindName("TitleText") is TextBlock titleText) { titleText.Text = text ?? ""; return; } // další fallback
+                if (FindName("Lbl") is TextBlock lbl) { lbl.Text = text ?? ""; return; } // další fallback
                 // nothing found, silently ignore
             });
         }

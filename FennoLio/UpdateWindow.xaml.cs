@@ -47,8 +47,8 @@ namespace FennoLio
             {
                 // If the changelog fetch fails or comes back blank, a dash is shown instead, so
                 // the window still opens.
-                string bbTxt = await UpdateService.GetChangelogAsync();
-                Changelog.Text = string.IsNullOrWhiteSpace(bbTxt) ? "—" : bbTxt.Trim();
+                string changelog = await UpdateService.GetChangelogAsync();
+                Changelog.Text = string.IsNullOrWhiteSpace(changelog) ? "—" : changelog.Trim();
             }
             catch
             {

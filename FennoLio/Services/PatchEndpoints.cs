@@ -252,10 +252,10 @@ namespace FennoLio.Services
                 {
                     startAt = 0;
                     resp.Dispose();
-                    using var resp2 = await http.GetAsync(it.Url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
-                    resp2.EnsureSuccessStatusCode();
+                    using var fullResp = await http.GetAsync(it.Url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+                    fullResp.EnsureSuccessStatusCode();
                     done = await PatchEndpointsHelpers.DownloadOneStreamAsync(
-                        resp2.Content, tmp, target, it, rel, 0, done, total, progress, ctrl, globalSw, ct)
+                        fullResp.Content, tmp, target, it, rel, 0, done, total, progress, ctrl, globalSw, ct)
                         .ConfigureAwait(false);
                 }
                 else
