@@ -81,32 +81,6 @@ class Program
                 CopyWithRetry(src, dst);
             }
 
-            foreach (var e in updEntries)
-            {
-                var rel = Norm(e.Name);
-                var src = Path.Combine(updDir, rel);
-                var dst = Path.Combine(mainDir, rel);
-
-                if (!IsWithin(updDir, src) || !IsWithin(mainDir, dst))
-                {
-                    return Fail("Invalid manifest entry: " + e.Name);
-                }
-
-                if (string.Equals(Path.GetFullPath(dst), Path.GetFullPath(selfPath), StringComparison.OrdinalIgnoreCase))
-                {
-                    continue;
-                }
-
-                Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
-
-                if (!File.Exists(src))
-                {
-                    return Fail("Missing update file: " + src);
-                }
-
-                CopyWithRetry(src, dst);
-            }
-
             // Remove stale files (anything previously tracked but not present in the update).
             foreach (var stale in installedSet.Except(updSet))
             {
