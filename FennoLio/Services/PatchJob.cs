@@ -146,8 +146,8 @@ namespace FennoLio.Services
             // A failure reading the settings falls back to the plain status text.
             try
             {
-                var (enabled, kbps) = FennoLio.Services.SettingsService.GetLimiter();
-                if (!enabled && kbps > 0)
+                var (unlimited, kbps) = FennoLio.Services.SettingsService.GetLimiter();
+                if (!unlimited && kbps > 0)
                 {
                     return baseText + " (Limit " + FormatLimit(kbps) + ")";
                 }

@@ -1077,7 +1077,7 @@ namespace FennoLio.Services
             if (limitKbpsNow <= 0)
                 return;
 
-            long limitBytesPerSecond = (long)limitKbpsNow * 1024L;
+            long limitBytesPerSecond = limitKbpsNow * 1024L;
             if (limitBytesPerSecond <= 0)
                 return;
 
@@ -1254,10 +1254,10 @@ namespace FennoLio.Services
         {
             try
             {
-                var (enabled, kbps) = SettingsService.GetLimiter();
-                // An enabled flag gives no limit (0) and a disabled one uses the stored rate. Any
+                var (unlimited, kbps) = SettingsService.GetLimiter();
+                // The unlimited flag gives no limit (0); without it the stored rate is used. Any
                 // error in reading settings also means no limit.
-                int effective = enabled ? 0 : Math.Max(0, kbps);
+                int effective = unlimited ? 0 : Math.Max(0, kbps);
                 _limitKbps = effective;
             }
             catch
